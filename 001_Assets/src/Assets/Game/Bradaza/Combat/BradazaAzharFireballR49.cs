@@ -1,0 +1,7 @@
+using UnityEngine;using Bradaza.Player;
+namespace Bradaza.Combat{[DefaultExecutionOrder(20020)]public sealed class BradazaAzharFireballR49:MonoBehaviour{AbilityController abilities;HumanoidAnimationDriver animationDriver;float nextBind,nextSearch;
+[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]static void Boot(){if(FindAnyObjectByType<BradazaAzharFireballR49>())return;var go=new GameObject("Bradaza_AzharAtesTopu_R49");DontDestroyOnLoad(go);go.AddComponent<BradazaAzharFireballR49>();}
+void Update(){if(!abilities||!animationDriver){if(Time.unscaledTime<nextBind)return;nextBind=Time.unscaledTime+.5f;var motor=FindAnyObjectByType<PlayerMotor>();abilities=motor?motor.GetComponent<AbilityController>():null;animationDriver=motor?motor.GetComponent<HumanoidAnimationDriver>():null;}
+if(!abilities||!animationDriver||!abilities.IsFireMage||!abilities.IsCasting)return;if(Time.unscaledTime<nextSearch)return;nextSearch=Time.unscaledTime+.04f;
+GameObject best=null;float distance=2.5f;foreach(var fx in FindObjectsByType<BradazaFxLifetime>()){if(!fx||fx.name!="Bradaza_Fireball_R01"||fx.GetComponent<BradazaAzharFireballHeadR49>())continue;float d=Vector3.Distance(fx.transform.position,animationDriver.MageCastPoint);if(d<distance){distance=d;best=fx.gameObject;}}
+if(!best)best=GameObject.Find("FireOrbVfx");if(best&&Vector3.Distance(best.transform.position,animationDriver.MageCastPoint)<=2.5f&&!best.GetComponent<BradazaAzharFireballHeadR49>())best.AddComponent<BradazaAzharFireballHeadR49>().Configure(animationDriver);}}}

@@ -1,0 +1,3 @@
+namespace Bradaza.Enemies {
+public enum BradazaWorldCreatureKindR22 { CaveTroll, ForestGuardian }
+}

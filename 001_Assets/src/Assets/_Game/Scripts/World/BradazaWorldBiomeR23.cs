@@ -1,0 +1,3 @@
+namespace Bradaza.World {
+public enum BradazaWorldBiomeR23 { StartingVillage, DarkForest, Highlands, Plains, Wetlands, Badlands, OuterWilds }
+}

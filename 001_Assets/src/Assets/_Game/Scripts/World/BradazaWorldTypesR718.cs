@@ -1,0 +1,3 @@
+namespace Bradaza.Enemies {
+public enum DragonElement { Fire, Ice }
+}

@@ -1,0 +1,5 @@
+using UnityEngine;
+namespace Bradaza.Loot.R39
+{
+public sealed class BradazaLootSummonConfigR39:ScriptableObject{public GameObject modelPrefab;public string sourceId;}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Bradaza.BossMaps.R64
+{
+    public sealed class BradazaSpiderBossLinkR64 : MonoBehaviour
+    {
+        public GameObject bossPrefab;
+    }
+}

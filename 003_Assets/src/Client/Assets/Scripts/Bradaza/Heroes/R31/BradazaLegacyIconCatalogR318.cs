@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Bradaza.Heroes.R31
+{
+    public sealed class BradazaLegacyIconCatalogR318 : ScriptableObject
+    {
+        public Sprite[] dwarfIcons = new Sprite[5];
+    }
+}

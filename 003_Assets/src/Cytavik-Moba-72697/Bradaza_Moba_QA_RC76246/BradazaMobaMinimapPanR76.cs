@@ -1,0 +1,4 @@
+using Bradaza.Combat;
+using UnityEngine;
+using UnityEngine.EventSystems;
+namespace Bradaza.Moba.R76 { public sealed class BradazaMobaMinimapPanR763:MonoBehaviour,IPointerDownHandler,IDragHandler { public BradazaMobaCameraR762 cameraController; public void OnPointerDown(PointerEventData data){Pan(data);} public void OnDrag(PointerEventData data){Pan(data);} void Pan(PointerEventData data){if(data.button!=PointerEventData.InputButton.Left||cameraController==null) return;RectTransform r=transform as RectTransform;if(r==null||!RectTransformUtility.ScreenPointToLocalPointInRectangle(r,data.position,data.pressEventCamera,out Vector2 local)) return;cameraController.LookAtMapPointR763(new Vector2(Mathf.InverseLerp(r.rect.xMin,r.rect.xMax,local.x),Mathf.InverseLerp(r.rect.yMin,r.rect.yMax,local.y)));} } }
