@@ -331,6 +331,11 @@ namespace Bradaza.Online.R76226
             return new string((value ?? string.Empty).Where(c => !char.IsControl(c) && c != '<' && c != '>').Take(48).ToArray()).Trim();
         }
 
+        private static string CleanCode(string value)
+        {
+            return Clean(value, 12).Replace(" ", string.Empty).ToUpperInvariant();
+        }
+
         private static string Clean(string value, int maximum)
         {
             return new string((value ?? string.Empty).Where(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-').Take(maximum).ToArray()).Trim();

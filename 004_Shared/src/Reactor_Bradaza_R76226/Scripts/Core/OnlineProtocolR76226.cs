@@ -2,6 +2,9 @@ using System;
 
 namespace Bradaza.Online.R76226
 {
+    public sealed class OnlineHelloR76226 { public int Protocol, WireRevision = 2; public bool CreateRoom; public string RoomCode, Ticket, HeroId, ResumeToken; }
+    public sealed class OnlineTicketClaimsR76226 { public string AccountId, Username; public long ExpiresUnix; }
+    public static class OnlineRulesR76226 { public static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); } }
     public sealed class OnlineWelcomeR76226 { public int PlayerId; public string RoomCode, MatchId, ResumeToken; }
     public sealed class OnlineLobbySeatR76226 { public int PlayerId, Team, Slot; public string Username, HeroId, HeroName, PortraitKey; public bool Ready, Connected, Bot, Loaded; public string Status { get { return Bot ? "Bot" : (!Connected ? "Koptu" : (Loaded ? "Yüklendi" : (Ready ? "Hazır" : "Bekliyor"))); } } }
     public sealed class OnlineLobbyR76226

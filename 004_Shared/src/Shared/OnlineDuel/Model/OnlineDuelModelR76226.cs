@@ -8,6 +8,10 @@ namespace Bradaza.Online.R76226
         Ally=3,
         Self=4,
         AllyArea=5,
-        Passive=6
+        Passive=6,
+        None=Unsupported,
+        PureTargetedAoe=Enemy,
+        PureGroundAoe=EnemyArea,
+        PureCombatant=Passive
     }
 }

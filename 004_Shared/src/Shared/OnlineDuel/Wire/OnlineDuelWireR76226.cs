@@ -2,7 +2,7 @@ using System;using System.Collections.Generic;using System.IO;using System.Text;
 namespace Bradaza.Online.R76226{
 public enum OnlineKindR76226:byte{Hello=1,Welcome=2,Lobby=3,Command=4,Result=5,Snapshot=6,Reject=7,Ping=8,Pong=9}
 public enum OnlineActionR76226:byte{Ready=1,Loaded=2,Pose=3,BasicAttack=4,Ability=5,Disconnect=6,SelectHero=7}
-public enum OnlinePhaseR76226:byte{Lobby=0,Loading=1,Playing=2,Finished=3}
+public enum OnlinePhaseR76226:byte{Lobby=0,Loading=1,Playing=2,Finished=3,Waiting=Lobby}
 public static class OnlineWireR76226{
  public const int MaxFrame=131072;
  static readonly Encoding Utf8=new UTF8Encoding(false,true);
