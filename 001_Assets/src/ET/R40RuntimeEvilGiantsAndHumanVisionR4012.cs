@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Bradaza.Environment;
+// using Bradaza.Environment; (no such namespace; declaring it would hide System.Environment in Bradaza.*)
 using Bradaza.Player;
 using Bradaza.Progression;
 using UnityEngine;

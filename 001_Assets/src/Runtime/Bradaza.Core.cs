@@ -10,7 +10,7 @@ namespace Bradaza.Core
     [DisallowMultipleComponent]
     public sealed class BradazaCombatStanceR20 : MonoBehaviour
     {
-        public enum CombatStance { Defensive, Normal, Aggressive }
+        public enum CombatStance { Defensive, Normal, Aggressive, Photo = Defensive, Direct = Normal, Mouse = Aggressive }
 
         [SerializeField] private CombatStance stance = CombatStance.Normal;
         [SerializeField] private Combatant player;

@@ -33,7 +33,7 @@ public sealed partial class BradazaHeroPlayerR31:MonoBehaviour,IBradazaHeroAbili
 		foreach(Combatant candidate in BradazaHeroWorldR31.Actors)
 			if(BradazaHeroWorldR31.Enemy(Actor,candidate)&&BradazaHeroWorldR31.Distance(centre,candidate.transform.position)<=radius){
 				float applied=Deal(candidate,factor,BradazaDamageKind.PlayerSpecial,sourceAttack:sourceAttack);
-				if(impactPush)ImpactR76210(candidate,centre,applied);
+				if(impactPush)ImpactR76210(candidate,centre,applied,3f,1.1f,.7f);
 			}
 	}
 	private IEnumerator DragonProjectileR33(GameObject prefab,string effect,Combatant target,float speed,int token,Action hit)

@@ -116,7 +116,7 @@ public sealed class BradazaMobaEconomyRulesR7617
  }
  internal void RefundConstruction(int seat, int amount){ Hero h=Get(seat); if(h!=null && amount>0) h.Gold=Add(h.Gold,amount); }
  private static int Add(int a,int b){ return (int)Math.Min((long)int.MaxValue,(long)a+b); }
- [Flags] public enum Category { All=0, Melee=1, Archer=2, Magic=4, Defense=8 }
+ [Flags] public enum Category { All=0, Melee=1, Archer=2, Magic=4, Defense=8, Ranged=Archer, Tower=Defense }
  public sealed class Item
  {
   public readonly string Id, Name, Description, ArtSlot;

@@ -26,6 +26,7 @@ namespace Bradaza.Loot.R36
             if (string.IsNullOrWhiteSpace(value) || value.Length > 96 || value.Any(c => !char.IsLetterOrDigit(c) && c != '_' && c != '-' && c != '.' && c != ':')) throw new LootRuleExceptionR36("Geçersiz kimlik.");
             return value;
         }
+        public static string Label(string value) { if (string.IsNullOrWhiteSpace(value) || value.Length > 96 || value.Any(char.IsControl)) throw new LootRuleExceptionR36("Geçersiz ad."); return value; }
         public static void ValidateState(LootStateR36 state)
         {
             if (state == null || state.schema != 36 || state.matches == null || state.inventory == null || state.equipment == null || state.tickets == null) throw new LootRuleExceptionR36("Ganimet kaydı okunamadı; otomatik sıfırlanmadı.");

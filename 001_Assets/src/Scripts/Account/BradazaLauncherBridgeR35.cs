@@ -38,8 +38,8 @@ public sealed class BradazaLauncherBridgeR35:MonoBehaviour{
                 var info=new ProcessStartInfo(launcherPath){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(launcherPath),Arguments="--editor-pipe="+editorName+" --editor-pid="+Process.GetCurrentProcess().Id};
                 editorLauncher=Process.Start(info);if(editorLauncher==null)throw new IOException("Başlatıcı açılamadı.");var childPid=editorLauncher.Id;
                 receive=Task.Run(()=>{try{server.WaitForConnection();while(childPid>0&&!server.IsConnected)server.WaitForConnection();
-                    if(childPid>0 && !string.Equals(DorrobexLauncherWireR35.Utf8(DorrobexLauncherWireR35.Wait(server.ReadAsync(new byte[1024],0,1024,receiveToken),receiveToken)).Trim().ToUpperInvariant(),"READY",StringComparison.Ordinal))throw new IOException("Başlatıcı kimliği geçersiz.");
-                    return DorrobexLauncherWireR35.Utf8(DorrobexLauncherWireR35.Wait(server.ReadAsync(new byte[4096],0,4096,receiveToken),receiveToken));}catch(Exception failure){throw new IOException("Editör başlatıcı bağlantısı doğrulanamadı; launcher process eksiktir.",failure);}});
+                    if(childPid>0 && !string.Equals(DorrobexLauncherWireR35.Read(server,receiveToken).Trim().ToUpperInvariant(),"READY",StringComparison.Ordinal))throw new IOException("Başlatıcı kimliği geçersiz.");
+                    return DorrobexLauncherWireR35.Read(server,receiveToken);}catch(Exception failure){throw new IOException("Editör başlatıcı bağlantısı doğrulanamadı; launcher process eksiktir.",failure);}});
             }else{
                 account.SetLauncherStatusR35("Oyunu DorrobexOnlineLauncher.exe üzerinden açmalısın.");yield break;
             }

@@ -107,7 +107,7 @@ namespace Bradaza.Combat
 
         public static BradazaSourceDamageKindR76212 PrimaryKind(
             BradazaSourceAttackR76212 attack,BradazaDamageKind legacyKind,
-            BradazaSourceProfileR76212 originProfile)
+            BradazaSourceProfileR76212 originProfile=null)
         {
             if(attack.Primary!=BradazaSourceDamageKindR76212.Unspecified)
                 return attack.Primary;

@@ -3,7 +3,7 @@ using UnityEngine; using UnityEngine.UI;
 namespace Bradaza.Moba.R76 {
     [DisallowMultipleComponent]
     public sealed class BradazaMobaMatchR765 : MonoBehaviour {
-        public enum Phase { Ready, Loading, Running, Finished, Closed }
+        public enum Phase { Ready, Loading, Running, Finished, Closed, Locked = Ready }
         public Phase State { get; private set; } = Phase.Closed;
         public bool Running => State == Phase.Running;
         public Combatant Player { get; private set; }

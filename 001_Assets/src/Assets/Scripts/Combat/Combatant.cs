@@ -836,7 +836,7 @@ namespace Bradaza.Combat
                 if (collider != null) collider.enabled = active;
         }
 
-        public void Configure(ActorStats actorStats, Transform targetPoint, GameObject visuals, Collider[] colliders, float secondsUntilRespawn, float secondsBeforeHidingVisual = 0f)
+        public void Configure(ActorStats actorStats, Transform targetPoint, GameObject visuals, Collider[] colliders, float secondsUntilRespawn = -1f, float secondsBeforeHidingVisual = 0f)
         {
             stats = actorStats;
             aimPoint = targetPoint;

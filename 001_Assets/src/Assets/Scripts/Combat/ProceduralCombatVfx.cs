@@ -277,7 +277,7 @@ namespace Bradaza.Combat
         }
 
         public void PlayDragonBreath(Vector3 origin, Vector3 direction, float length,
-            float width, Color color, float duration, bool frost)
+            float width, Color color, float duration, bool frost = false)
         {
             StartCoroutine(DragonBreathRoutine(origin, direction,
                 Mathf.Max(2f, length), Mathf.Max(0.5f, width), color, Mathf.Max(0.2f, duration), frost));

@@ -19,7 +19,7 @@ namespace Bradaza.Combat
                 return false;
             }
 
-            if (!BradazaAirRulesR37.CanHit(attacker, target, includeAir: false))
+            if (!BradazaAirRulesR37.CanHit(attacker, target, ranged: false))
             {
                 rejectionReason = "Hedef yakın dövüş için fazla yüksekte.";
                 return false;

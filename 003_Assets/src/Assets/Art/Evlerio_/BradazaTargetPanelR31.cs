@@ -74,7 +74,7 @@ namespace Bradaza.Heroes.R31
             {
                 nextHover = Time.unscaledTime + 0.08f;
                 Vector2 mouse = default;
-                hovered = BradazaPointerUtility.TryGetPointer(ref mouse) && !BradazaPointerUtility.IsOverUi(mouse)
+                hovered = BradazaPointerUtility.TryGetPointer(out mouse) && !BradazaPointerUtility.IsOverUi(mouse)
                     ? BradazaTargetingR3115.Pick(mouse, player, TargetingLayer.Enemy) : null;
             }
             HideAll();

@@ -37,7 +37,7 @@ namespace Bradaza.Heroes.R31 {
             line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; line.receiveShadows = false;
             return line;
         }
-        public static GameObject Ring(Vector3 center, float radius, Color color, float life) {
+        public static GameObject Ring(Vector3 center, float radius, Color color, float life = -1f) {
             var go = new GameObject("R31 Alan"){transform={position=center+Vector3.up*.07f}};
             var line = Line(go, color, life); line.loop = true; line.positionCount = 64;
             var fx = go.GetComponent<BradazaHeroFxR31>(); fx.radius = radius; fx.ring = line; fx.ProjectRing();

@@ -216,7 +216,7 @@ namespace Bradaza.Heroes.R31
         void UpdateTarget()
         {
             if (BradazaPointerUtility.SecondaryPressed || Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame || !Actor.CanUseAbilitiesR29) { CancelTarget(); blockedFrame = Time.frameCount + 1; BradazaPointerUtility.SuppressClicks(); return; }
-            Vector2 screen = default; if (!BradazaPointerUtility.TryGetPointer(ref screen) || Camera.main == null) return;
+            Vector2 screen = default; if (!BradazaPointerUtility.TryGetPointer(out screen) || Camera.main == null) return;
             var skill = Card.skills[targetSlot]; Combatant target = null; string reason = "Alan geçersiz veya menzil dışında.";
             hasSurface = BradazaHeroWorldR31.Ground(Camera.main.ScreenPointToRay(screen), transform, out RaycastHit hit); targetPoint = hit.point;
             if (GlobalGroundTargetR77(targetSlot)) targetValid = hasSurface && Heroes.R77.BradazaValenorSkillsR77.ValidMapPoint(transform, targetPoint, out reason);

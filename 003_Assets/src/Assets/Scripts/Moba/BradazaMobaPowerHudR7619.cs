@@ -64,7 +64,7 @@ namespace Bradaza.Moba.R76
         {
             if (Player == null || !Player.CanUseAbilitiesR29) { Close(); return; }
             Mouse mouse = Mouse.current; if (mouse != null && mouse.rightButton.wasPressedThisFrame) { Close(); return; }
-            Vector2 pointer = default; if (Camera.main == null || !BradazaPointerUtility.TryGetPointer(ref pointer)) return;
+            Vector2 pointer = default; if (Camera.main == null || !BradazaPointerUtility.TryGetPointer(out pointer)) return;
             bool ui = BradazaPointerUtility.IsOverUi(pointer); Vector3 center = Player.transform.position; bool floor = !ui && powers.GroundPoint(Camera.main.ScreenPointToRay(pointer), out center); if (!floor) center = Player.transform.position;
             if (Time.unscaledTime >= validationAt) { validationAt = Time.unscaledTime + .1f; cachedReason = "Zeminde açık bir alan seç."; cachedValid = floor && powers.ValidPoint(Player, center, out cachedReason); }
             string reason = floor ? cachedReason : "Zeminde açık bir alan seç."; bool valid = floor && cachedValid;

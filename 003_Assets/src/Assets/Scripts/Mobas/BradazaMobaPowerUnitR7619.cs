@@ -89,7 +89,7 @@ public sealed class BradazaMobaPowerUnitR7619 : MonoBehaviour, IBradazaCharacter
         if (!skinned) { reason = "Kaynak modelin bütün iskeletli gövdeleri kapalı."; return false; }
         if (NativeLugorid) {
             if (lugAnimations == null || lugEffects == null) { reason = "Lugorid animasyon/efekt bağlantısı eksik."; return false; }
-            if (!lugAnimations.ValidateR7611(ref reason, true) || !lugEffects.ValidateR7611(ref reason)) return false;
+            if (!lugAnimations.ValidateR7611(out reason, true) || !lugEffects.ValidateR7611(out reason)) return false;
             lugAnimations.Locomotion(false);
         } else { if (visual == null || !visual.Prepare(out reason)) { reason = reason ?? "Kaynak animasyon başlatılamadı."; return false; } }
         return true;

@@ -53,9 +53,9 @@ namespace Bradaza.Heroes.R31
             try
             {
                 state.clipSeconds = state.fx.PlayClip(
-                    slot == 1 ? BradazaWizardClipR76211.FurySwipesRight :
-                    slot == 2 ? BradazaWizardClipR76211.Upper :
-                    BradazaWizardClipR76211.DivineSmite, slot == 1 ? WizardLightningPreparationR76211 : 0f);
+                    slot == 1 ? BradazaWizardClipR76211.LightningStart :
+                    slot == 2 ? BradazaWizardClipR76211.Istari :
+                    BradazaWizardClipR76211.WordPower, slot == 1 ? WizardLightningPreparationR76211 : 0f);
                 if (state.clipSeconds <= 0f)
                     yield break;
 

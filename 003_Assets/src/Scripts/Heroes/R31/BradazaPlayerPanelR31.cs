@@ -25,7 +25,7 @@ namespace Bradaza.Heroes.R31 {
       actor=GetComponent<Combatant>(); roster=GetComponent<HeroRosterController>(); abilities=GetComponent<AbilityController>();
       BradazaLegacySkillIconsR318.CaptureFromScene(roster);
       ui=new GameObject("R31 Oyuncu Yetenek Paneli",typeof(RectTransform));
-      canvas=BradazaHeroUiR31.Canvas(ui,host:125); BradazaHeroUiR31.ScaleHud(canvas);
+      canvas=BradazaHeroUiR31.Canvas(ui,order:125); BradazaHeroUiR31.ScaleHud(canvas);
       view=new BradazaRadialPanelViewR31(ui.transform,new Vector2(1f,0f),new Vector2(-235f,185f));
       // Tam 5 slot, bilgi kartı, durum göstergesi veya ileri/geri ok yuvası yok.
       view.Root.rectTransform.localScale=Vector3.one*.98f;

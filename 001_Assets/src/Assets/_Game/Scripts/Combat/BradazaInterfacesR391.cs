@@ -7,5 +7,5 @@ public interface IBradazaOverheadHealthBarR767 { bool HasCustomOverheadHealthBar
 public interface IBradazaPracticeRespawnR768 { float RespawnSeconds { get; } }
 }
 namespace Bradaza.Combat.R40 {
-public enum BradazaAreaKindR40 { None, Circle, Sector, Breath }
+public enum BradazaAreaKindR40 { None, Circle, Sector, Breath, Line = Breath, Ground = Circle }
 }

@@ -1,3 +1,3 @@
 namespace Bradaza.Enemies {
-public enum BradazaWorldCreatureKindR22 { CaveTroll, ForestGuardian }
+public enum BradazaWorldCreatureKindR22 { CaveTroll, ForestGuardian, Tree = ForestGuardian }
 }

@@ -1,3 +1,3 @@
 namespace Bradaza.Enemies {
-public enum DragonElement { Fire, Ice }
+public enum DragonElement { Fire, Ice, Ignivar = Fire }
 }

@@ -48,7 +48,7 @@ namespace Bradaza.Heroes.R31
             HeroSkillR31 s = Card.skills[slot];
             Vector3 here = transform.position;
             if (Card.id == "K10" && slot == 4) BradazaWizardStormR405.Play(Actor, p);
-            if (s.target == TargetR31.Self && s.radius > 0 && !(Card.id == "K09" && slot == 4)) FxRing(here, s.radius, .6f);
+            if (s.target == HeroTargetR31.Self && s.radius > 0 && !(Card.id == "K09" && slot == 4)) FxRing(here, s.radius, .6f);
             switch (Card.id)
             {
                 case "K09":
@@ -94,14 +94,14 @@ namespace Bradaza.Heroes.R31
                         Buff(Actor, "stealth", "stealth", new BradazaSkillModifiersR29 { hidden = true }, s.duration);
                         FxRing(here, 1.15f, .55f);
                     }
-                    if (slot == 4) StartCoroutine(Field(p, 4f, 3f, 3, .4f, .25f, 0, BradazaDamageKind.Magic, sourceAttack));
+                    if (slot == 4) StartCoroutine(DragonAreaOverTime(BradazaDamageKind.Magic, 3, 3f, p, 4f, sourceAttack, .4f, .25f, 0));
                     break;
                 }
                 case "K22":
                     if (slot == 0) Deal(t, 1.2f, BradazaDamageKind.Bow, sourceAttack: sourceAttack);
                     if (slot == 1) Buff(Actor, "step", "speed", new BradazaSkillModifiersR29 { speed = 1.25f }, 3);
                     if (slot == 2) Buff(Actor, "rapid", "rapid", new BradazaSkillModifiersR29 { attackRate = 1.3f }, 5);
-                    if (slot == 4) StartCoroutine(Field(p, 4f, 4f, 5, .25f, 0, 0, BradazaDamageKind.Bow, sourceAttack));
+                    if (slot == 4) StartCoroutine(DragonAreaOverTime(BradazaDamageKind.Bow, 5, 4f, p, 4f, sourceAttack, .25f, 0, 0));
                     break;
                 case "K28":
                     if (slot == 0) Around(here, 3, false, a => Deal(a, 1.6f, BradazaDamageKind.Physical, sourceAttack: sourceAttack), true);
@@ -142,7 +142,7 @@ namespace Bradaza.Heroes.R31
                     if (slot == 0) Actor.Heal(Deal(t, 1.2f, BradazaDamageKind.Magic, sourceAttack: sourceAttack) * .15f);
                     if (slot == 1) Buff(Actor, "stealth", "stealth", new BradazaSkillModifiersR29 { hidden = true, speed = 1.15f }, 6);
                     if (slot == 2) { t.ApplyWeakness(.1f, 4); Dot(t, "pain", .2f, 4, BradazaDamageKind.Magic, sourceAttack); }
-                    if (slot == 4) StartCoroutine(Field(p, 4, 4, 4, IceDragonSlowR754, 0, .1f, BradazaDamageKind.Magic, sourceAttack));
+                    if (slot == 4) StartCoroutine(DragonAreaOverTime(BradazaDamageKind.Magic, 4, 4, p, 4, sourceAttack, IceDragonSlowR754, 0, .1f));
                     break;
                 case "K30":
                     if (slot == 0) { Deal(t, 1.2f, sword ? BradazaDamageKind.Physical : BradazaDamageKind.Bow, sourceAttack: sourceAttack); BradazaHeroWorldR31.Slow(t, .25f, 3); }
@@ -212,7 +212,7 @@ namespace Bradaza.Heroes.R31
                     if (slot == 4) Buff(Actor, "duel", "power", new BradazaSkillModifiersR29 { attackRate = 1.2f, incoming = .8f }, 8);
                     break;
             }
-            if (s.target == TargetR31.Self && s.radius <= 0 && slot != 3) FxRing(here, 1.15f, Mathf.Max(.5f, Mathf.Min(2, s.duration)));
+            if (s.target == HeroTargetR31.Self && s.radius <= 0 && slot != 3) FxRing(here, 1.15f, Mathf.Max(.5f, Mathf.Min(2, s.duration)));
             abilities?.NotifyR31();
             }
         }
@@ -259,7 +259,7 @@ namespace Bradaza.Heroes.R31
             {
                 yield return new WaitForSeconds(1);
                 if (!ActiveR31 || !Actor.IsAlive || !BradazaHeroWorldR31.Enemy(Actor, target)) break;
-                Deal(target, factor, kind, snapshot, presentHit: !NativeDragonR7620, sourceAttack: sourceAttack);
+                Deal(target, factor, kind, snapshot, drawBeam: !NativeDragonR7620, sourceAttack: sourceAttack);
             }
             dots.Remove(key);
             Bradaza.Combat.R40.BradazaStatusListR40.Remove(target, statusKeyR40);
@@ -323,7 +323,7 @@ namespace Bradaza.Heroes.R31
             float seconds = BradazaCharacterAnimationsR27.CastDurationR314(clip, .4f);
             var nativeFx = BradazaNativeFxR316.Begin("hero:" + Card.skills[2].id, Actor, target,
                 target != null ? target.transform.position : transform.position, 3f, 3 * seconds, 3 * seconds);
-            if (nativeFx != null) { ownedFx.Add(nativeFx.gameObject); nativeFx.Release(logStart: true); }
+            if (nativeFx != null) { ownedFx.Add(nativeFx.gameObject); nativeFx.Release(includeHit: true); }
             channelUntil = Time.time + 3f * seconds;
             for (int index = 0; index < 3; index++)
             {

@@ -48,7 +48,7 @@ namespace Bradaza.Characters.R27
             return true;
         }
 
-        public bool Switch(string id, GameObject prefab, BradazaSkillModifiersR29 modifiers, float duration)
+        public bool Switch(string id, GameObject prefab, BradazaSkillModifiersR29 modifiers, float duration = 0f)
         {
             if (string.IsNullOrEmpty(id)) return ResetForm();
             if (!CanUse(prefab)) return false;

@@ -73,7 +73,7 @@ namespace Bradaza.Moba.R76
         public bool Prepare(out string reason)
         {
             reason="Lugorid görsel bileşenleri eksik.";
-            if(animations==null||effects==null||Actor==null||!animations.ValidateR7611(ref reason,true)||!effects.ValidateR7611(ref reason))return false;
+            if(animations==null||effects==null||Actor==null||!animations.ValidateR7611(out reason,true)||!effects.ValidateR7611(out reason))return false;
             if(Actor.CharacterTeamR29!=Team||Team==Jungle.Practice.Match.Team(0)||Team==Jungle.Practice.Match.Team(1)){reason="Lugorid tarafsız takım bağlantısı eşleşmiyor.";return false;}
             Actor.RestoreFullHealth();animations.Locomotion(false,1f);Ready=true;Status="Bekliyor";
             nextAttack=Time.time+1f;breathAt=Time.time+4f;leapAt=Time.time+8f;

@@ -25,8 +25,8 @@ namespace Bradaza.Heroes.R31
                 !global::Bradaza.Heroes.R77.BradazaValenorSkillsR77.ValidMapPoint(transform, point, out string worldBlocker))
                 yield break;
             Actor.RegisterCombatActivityR60(target);
-            if (WizardSourceSkillR76211(slot)) { yield return WizardCastR76211(slot, target, point); yield break; }
-            if (IsDragonLordR33) { var spec = AreaR40(slot); if (spec.Directional) Face(point); yield return DragonCastR33(slot, target, point); yield break; }
+            if (WizardSourceSkillR76211(slot)) { yield return WizardCastR76211(slot, point, target); yield break; }
+            if (IsDragonLordR33) { var spec = AreaR40(slot); if (spec.Directional) Face(point); yield return DragonAttack(slot, target, point); yield break; }
             if (ShelobR76231) { yield return ShelobCastR76231(slot, target, point, sourceAttack); yield break; }
             BreakStealth(); casting = true; motor?.CancelDestination();
             if (target != null) Face(target.transform.position);

@@ -114,7 +114,7 @@ public static void EventSystem()
     module.enabled=true;
     UnityEngine.EventSystems.EventSystem.current=system;
 }
-public static Image PortraitCircle(Transform parent,Vector2 p,float size,Sprite portrait)
+public static Image PortraitCircle(Transform parent,Vector2 p,float size,Sprite portrait=null)
 {
     var mask=Image(parent,"PortraitMask",new Vector2(.5f,.5f),p,Vector2.one*size,Color.white,Circle);mask.gameObject.AddComponent<Mask>().showMaskGraphic=false;
     var image=Image(mask.transform,"Portrait",new Vector2(.5f,.5f),new Vector2(0,-size*.06f),Vector2.one*size*1.12f,Color.white,portrait);image.preserveAspect=true;return image;

@@ -264,7 +264,7 @@ namespace Bradaza.Loot.R39
                 if (BradazaPointerUtility.SecondaryPressed || (keyboard != null && keyboard.escapeKey.wasPressedThisFrame))
                 { CancelTarget(); BradazaPointerUtility.SuppressClicks(); return; }
                 if (Time.frameCount <= targetOpened) return;
-                if ((BradazaPointerUtility.PrimaryPressed && BradazaPointerUtility.TryGetPointer(ref point) && !BradazaPointerUtility.IsOverUi(point))
+                if ((BradazaPointerUtility.PrimaryPressed && BradazaPointerUtility.TryGetPointer(out point) && !BradazaPointerUtility.IsOverUi(point))
                     || (keyboard != null && keyboard.digit1Key.wasPressedThisFrame))
                 { lastAttempt = Time.frameCount; Confirm(); return; }
             }
@@ -272,7 +272,7 @@ namespace Bradaza.Loot.R39
             {
                 if (keyboard.hKey.wasPressedThisFrame) { summon.Follow(); Message("Muhafız seni takip ediyor."); }
                 if (keyboard.gKey.wasPressedThisFrame && Camera.main != null &&
-                    BradazaPointerUtility.TryGetPointer(ref commandPoint) && !BradazaPointerUtility.IsOverUi(commandPoint)
+                    BradazaPointerUtility.TryGetPointer(out commandPoint) && !BradazaPointerUtility.IsOverUi(commandPoint)
                     && BradazaHeroWorldR31.Ground(Camera.main.ScreenPointToRay(commandPoint), transform, out var hit))
                 {
                     if (summon.GoTo(hit.point)) Message("Muhafız konuma gidiyor.");

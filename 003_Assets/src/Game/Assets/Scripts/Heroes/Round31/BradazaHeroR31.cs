@@ -16,7 +16,7 @@ namespace Bradaza.Heroes.R31
                 });
                 if (victim != null)
                 {
-                    Deal(victim, .8f, Bradaza.Combat.BradazaDamageKind.Magical, forcedImpact: true, sourceAttack: sourceAttack);
+                    Deal(victim, .8f, Bradaza.Combat.BradazaDamageKind.Magical, drawBeam: true, sourceAttack: sourceAttack);
                     BradazaHeroWorldR31.Root(victim, 1.5f);
                     break;
                 }
@@ -206,7 +206,7 @@ namespace Bradaza.Heroes.R31
             {
                 try
                 {
-                    actual = Deal(target, shelobSourceR76231.poisonInitialFactor, Bradaza.Combat.BradazaDamageKind.Chemical, forcedImpact: presentation == null, sourceAttack: sourceAttack);
+                    actual = Deal(target, shelobSourceR76231.poisonInitialFactor, Bradaza.Combat.BradazaDamageKind.Chemical, drawBeam: presentation == null, sourceAttack: sourceAttack);
                     if (actual > 0f && target != null && target.IsAlive)
                     {
                         int ticks = UnityEngine.Mathf.Max(1, shelobSourceR76231.poisonTicks);
@@ -262,7 +262,7 @@ namespace Bradaza.Heroes.R31
             {
                 if (!Bradaza.Combat.BradazaAirRulesR37.CanHit(Actor, victim))
                     return;
-                Deal(victim, shelobSourceR76231.webDamageFactor, Bradaza.Combat.BradazaDamageKind.Chemical, forcedImpact: false, sourceAttack: sourceAttack);
+                Deal(victim, shelobSourceR76231.webDamageFactor, Bradaza.Combat.BradazaDamageKind.Chemical, drawBeam: false, sourceAttack: sourceAttack);
                 if (BradazaHeroWorldR31.Boss(victim))
                     BradazaHeroWorldR31.Slow(victim, shelobSourceR76231.webBossSlow, shelobSourceR76231.webRootSeconds);
                 else

@@ -11,7 +11,7 @@ namespace Bradaza.Moba.R76
         public const float CastRange = 25f;
         public const float TeamCooldown = 60f;
         public const float ReservationSeconds = 8f;
-        public enum Kind { Tree, Army, Frost, Lugorid, Dragon, Dead }
+        public enum Kind { Tree, Army, Frost, Lugorid, Dragon, Dead, Rock = Tree }
 
         public sealed class Power
         {

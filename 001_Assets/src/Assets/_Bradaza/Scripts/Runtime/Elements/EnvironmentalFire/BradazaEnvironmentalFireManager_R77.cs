@@ -300,7 +300,7 @@ namespace Bradaza.EnvironmentFire.R77
             }
             if (slot < 0) return;
 
-            float hashJitter = (tree.StableIdR77 ^ eventId) & 1023;
+            float hashJitter = (tree.StableIdR77 ^ (ulong)eventId) & 1023;
             float delay = 2f + (hashJitter / 1023f) * 2f;
             burns[slot] = new BurnStateR77
             {
