@@ -6,6 +6,8 @@ rm -rf TestResults
 dotnet build Bradaza.sln -c Release -nologo -v q || exit 1
 status=0
 dotnet test Bradaza.sln -c Release --no-build --logger "trx" --results-directory TestResults || status=1
+# The launcher's tests are net48 and run under Mono with xunit's console runner.
+mono tests/Launcher.Tests/bin/Release/net48/xunit.console.exe tests/Launcher.Tests/bin/Release/net48/Launcher.Tests.dll -xml TestResults/launcher.xml || status=1
 passed=0; failed=0
 for f in TestResults/*.trx; do
   [ -f "$f" ] || continue
@@ -13,6 +15,11 @@ for f in TestResults/*.trx; do
   passed=$((passed + $(echo "$c" | sed -E 's/.*passed="([0-9]+)".*/\1/')))
   failed=$((failed + $(echo "$c" | sed -E 's/.*failed="([0-9]+)".*/\1/')))
 done
+if [ -f TestResults/launcher.xml ]; then
+  c=$(grep -o '<assembly [^>]*>' TestResults/launcher.xml)
+  passed=$((passed + $(echo "$c" | sed -E 's/.* passed="([0-9]+)".*/\1/')))
+  failed=$((failed + $(echo "$c" | sed -E 's/.* failed="([0-9]+)".*/\1/')))
+else status=1; fi
 echo "$passed passed, $failed failed"
 [ "$passed" -gt 0 ] || status=1
 exit $status

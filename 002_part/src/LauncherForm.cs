@@ -419,7 +419,7 @@ namespace Talmelix.DorrobexLauncher
         {
             if (ex is OperationCanceledException || ex is ObjectDisposedException) return "İşlem kesildi. Tekrar deneyebilirsin.";
             if (ex is System.Net.WebException) return patch ? "Güncelleme sunucusuna ulaşılamadı. İnternetini kontrol edip yeniden dene." : "Hesap sunucusuna ulaşılamadı. İnternetini kontrol edip yeniden dene.";
-            if (ex is IOException || ex is InvalidDataException) return ex.Message;
+            if (ex is IOException || ex is InvalidDataException || ex is InvalidOperationException) return ex.Message;
             return "İşlem tamamlanamadı. Lütfen tekrar dene.";
         }
 

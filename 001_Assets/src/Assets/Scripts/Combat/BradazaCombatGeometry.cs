@@ -52,7 +52,7 @@ namespace Bradaza.Combat
         readonly Color[] colors=new Color[(Points*2)*Ribbons];
         readonly int[] triangles=new int[((Points-1)*2*3)*Ribbons];
         Color tint; Vector3 lastEnd; float began,lifetime,nextFlicker;
-        public static void Play(Combatant caster,Combatant victim,Vector3 origin,Vector3 impact,float seconds=.45f)
+        public static void Play(Combatant caster,Combatant victim,Vector3 origin,Vector3 impact,float seconds=.36f)
         {
             if(caster==null)return;
             GameObject bolt=new GameObject("R41 Ates Buyucusu Elektrik Soku");
