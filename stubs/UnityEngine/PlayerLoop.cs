@@ -54,25 +54,28 @@ namespace UnityEngine
             Action Hook(string type, string name) { var m = asm.GetType(type)?.GetMethod(name, f, null, Type.EmptyTypes, null); return m == null ? null : (Action)Delegate.CreateDelegate(typeof(Action), m); }
             s_InputHook = Hook("UnityEngine.UnityHostInput", "NewFrame"); s_GuiHook = Hook("UnityEngine.GUI", "BeginFrameGUI"); s_GuiScriptHook = Hook("UnityEngine.GUI", "BeginOnGUI");
         }
-        static void RunInit(Assembly game, RuntimeInitializeLoadType type)
+        // Every [RuntimeInitializeOnLoadMethod] of the game, found in one pass over its types, in declaration order.
+        static List<(MethodInfo m, RuntimeInitializeLoadType type)> InitMethods(Assembly game)
         {
-            var ms = new List<MethodInfo>();
+            var ms = new List<(MethodInfo, RuntimeInitializeLoadType)>();
             foreach (var t in SafeTypes(game)) foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                { var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>(); if (a != null && a.loadType == type && m.GetParameters().Length == 0) ms.Add(m); }
-            foreach (var m in ms) Engine.Call(m, null);
+                { var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>(); if (a != null && m.GetParameters().Length == 0) ms.Add((m, a.loadType)); }
+            return ms;
         }
+        static void RunInit(List<(MethodInfo m, RuntimeInitializeLoadType type)> init, RuntimeInitializeLoadType type) { foreach (var (m, t) in init) if (t == type) Engine.Call(m, null); }
         static IEnumerable<Type> SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } }
         internal static void Boot(Assembly game, string dataFolder)
         {
             s_DataFolder = Path.GetFullPath(dataFolder ?? AppContext.BaseDirectory); Application.s_DataPath = s_DataFolder; Application.s_MainThread = Environment.CurrentManagedThreadId;
             SceneManager.ReadBuildList(Path.Combine(s_DataFolder, "BuildScenes.txt"));
-            RunInit(game, RuntimeInitializeLoadType.SubsystemRegistration);
-            RunInit(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
-            RunInit(game, RuntimeInitializeLoadType.BeforeSplashScreen);
+            var init = InitMethods(game);
+            RunInit(init, RuntimeInitializeLoadType.SubsystemRegistration);
+            RunInit(init, RuntimeInitializeLoadType.AfterAssembliesLoaded);
+            RunInit(init, RuntimeInitializeLoadType.BeforeSplashScreen);
             SceneManager.BeginFirstScene();
-            RunInit(game, RuntimeInitializeLoadType.BeforeSceneLoad);
+            RunInit(init, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.FinishFirstScene();
-            RunInit(game, RuntimeInitializeLoadType.AfterSceneLoad);
+            RunInit(init, RuntimeInitializeLoadType.AfterSceneLoad);
         }
         internal static void SetFocus(bool f)
         {

@@ -6,8 +6,6 @@ using Bradaza.Core;
 using Bradaza.HeroRoom.R40;
 using Bradaza.PC;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -76,7 +74,7 @@ namespace Bradaza.MainMenu
             Time.timeScale = 1f;
             Cursor.visible = true;
             Cursor.lockState = CursorLockMode.None;
-            EnsureEventSystem();
+            Bradaza.Player.HeroSelectionScreen.EnsureEventSystem(gameObject.scene);
             BuildInterface();
             Debug.Log("[BRADAZA R34] Ana menü hazır.", this);
         }
@@ -202,25 +200,6 @@ namespace Bradaza.MainMenu
         {
             Debug.Log("[BRADAZA R34] Oyundan çıkılıyor.", this);
             Application.Quit();
-        }
-
-        private void EnsureEventSystem()
-        {
-            EventSystem eventSystem = EventSystem.current != null ?
-                EventSystem.current : FindAnyObjectByType<EventSystem>();
-            if (eventSystem == null)
-            {
-                eventSystem = new GameObject("EventSystem").AddComponent<EventSystem>();
-                SceneManager.MoveGameObjectToScene(eventSystem.gameObject, gameObject.scene);
-            }
-            InputSystemUIInputModule module = eventSystem.GetComponent<InputSystemUIInputModule>();
-            if (module == null)
-            {
-                module = eventSystem.gameObject.AddComponent<InputSystemUIInputModule>();
-                module.AssignDefaultActions();
-            }
-            eventSystem.enabled = module.enabled = true;
-            EventSystem.current = eventSystem;
         }
 
         private void BuildInterface()

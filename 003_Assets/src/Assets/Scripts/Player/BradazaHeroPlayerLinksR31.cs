@@ -47,8 +47,7 @@ namespace Bradaza.Heroes.R31
                 var skill = runtime.skills[i] = original.skills[i]?.CopyR3111();
                 if (skill == null || i >= 5) continue;
                 authored[i] = skill.cooldown;
-                if (BradazaSourceCombatR76212.Finite(cooldowns[i])) skill.cooldown = Mathf.Max(skill.cooldown, cooldowns[i]);
-                if (BradazaSourceCombatR76212.Finite(factors[i]) && factors[i] >= 0f) skill.factor = factors[i];
+                skill.cooldown = SourceCooldownR76212(skill.cooldown, cooldowns[i]); skill.factor = SourceFactorR76212(skill.factor, factors[i]);
                 applied[i] = skill.cooldown;
             }
             sourceCooldownsR76212.TryGetValue(original.id, out var state);
@@ -68,11 +67,13 @@ namespace Bradaza.Heroes.R31
             {
                 var authored = sourceSkillsOriginalR76212.skills[i]; var applied = sourceSkillsRuntimeR76212.skills[i];
                 if (authored == null || applied == null) continue;
-                if (applied.cooldown != (BradazaSourceCombatR76212.Finite(cooldowns[i]) ? Mathf.Max(authored.cooldown, cooldowns[i]) : authored.cooldown) ||
-                    applied.factor != (BradazaSourceCombatR76212.Finite(factors[i]) && factors[i] >= 0f ? factors[i] : authored.factor)) return false;
+                if (applied.cooldown != SourceCooldownR76212(authored.cooldown, cooldowns[i]) || applied.factor != SourceFactorR76212(authored.factor, factors[i])) return false;
             }
             return true;
         }
+        // The table's rule for one slot: a cooldown is never shortened below the authored one; a factor of -1 keeps the authored one.
+        static float SourceCooldownR76212(float authored, float table) => BradazaSourceCombatR76212.Finite(table) ? Mathf.Max(authored, table) : authored;
+        static float SourceFactorR76212(float authored, float table) => BradazaSourceCombatR76212.Finite(table) && table >= 0f ? table : authored;
         // Back to the authored card; restoreCooldowns rescales running cooldowns to the authored lengths (else the next owner takes them over).
         public void ClearSourceBalanceR76212(object owner, bool restoreCooldowns)
         {
