@@ -23,7 +23,7 @@ using Microsoft.Extensions.Logging;
 namespace Bradaza.Stubs.AccountServer
 {
     public sealed class Db { public List<Account> accounts = new(); public List<Session> sessions = new(); public List<Ticket> tickets = new(); }
-    public sealed class Account { public string id, username, email, salt, hash; public long createdAt; public Profile profile = new(); public Room room = new(); }
+    public sealed class Account { public string id, username, email, salt, hash; public long createdAt, profileSavedAt; public Profile profile = new(); public Room room = new(); }
     public sealed class Profile { public long gold; public string lastHeroId = "", localProfileId = ""; public List<Hero> heroes = new(); }
     public sealed class Hero { public string heroId; public int level; public int experience; }
     public sealed class Room { public List<Owned> inventory = new(); public List<Equipped> equipment = new(); public long loadoutRevision; }
@@ -167,7 +167,7 @@ namespace Bradaza.Stubs.AccountServer
             string token = Hex(32); long expires = Now + sessionTtl;
             db.sessions.Add(new Session { hash = Sha256(token), accountId = account.id, expiresAt = expires });
             Save();
-            return new { ok = true, token, expiresAt = expires, account = new { account.id, account.username, account.email, character = (object)null } };
+            return new { ok = true, token, expiresAt = expires, account = new { account.id, account.username, account.email, character = account.profileSavedAt > 0 ? new { } : null } };
         }
 
         // Same rules as the game's BradazaProfileRulesR32.IsValid, applied to the cloud profile's fields.
@@ -181,7 +181,7 @@ namespace Bradaza.Stubs.AccountServer
                     (h.level == 10 ? h.experience == 0 : h.experience < 80 + (h.level - 1) * 45)) && (string.IsNullOrEmpty(p.lastHeroId) || ids.Contains(p.lastHeroId));
             if (!valid) throw new Fail(400, "invalid_profile", "Profil verisi geçersiz; kaydedilmedi.");
             p.lastHeroId ??= ""; p.localProfileId ??= "";
-            account.profile = p; Save();
+            account.profile = p; account.profileSavedAt = Now; Save();
             return new { ok = true };
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: 3D physics queries answered from collider shapes (box/sphere/capsule exact, mesh/terrain by bounds), layers, triggers, Rigidbody and CharacterController movement.
+// Stand-in for the Unity engine: 3D physics queries answered from collider shapes (box/sphere/capsule exact, mesh by its triangles, terrain by its height surface), layers, triggers, Rigidbody and CharacterController movement.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,12 +65,13 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p)
         {
+            if (this is TerrainCollider tc && tc.terrainData != null) { var q = tc.Surface(p); return q.x == p.x && q.z == p.z && p.y <= q.y ? p : q; }
             if (IsBox) { Box(out var c, out var h); var t = transform; var lp = t.InverseTransformPoint(p) - c; var cl = new Vector3(Mathf.Clamp(lp.x, -h.x, h.x), Mathf.Clamp(lp.y, -h.y, h.y), Mathf.Clamp(lp.z, -h.z, h.z)); return t.TransformPoint(cl + c); }
             Capsule(out var a, out var b, out float r); var s = Physics.ClosestOnSegment(a, b, p); var d = p - s; return d.magnitude <= r ? p : s + d.normalized * r;
         }
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         internal float Distance(Vector3 p) => (ClosestPoint(p) - p).magnitude;
-        internal bool Inside(Vector3 p) { if (IsBox) { Box(out var c, out var h); var lp = transform.InverseTransformPoint(p) - c; return Math.Abs(lp.x) <= h.x && Math.Abs(lp.y) <= h.y && Math.Abs(lp.z) <= h.z; } Capsule(out var a, out var b, out float r); return (Physics.ClosestOnSegment(a, b, p) - p).sqrMagnitude <= r * r; }
+        internal bool Inside(Vector3 p) { if (this is TerrainCollider tc && tc.terrainData != null) { var q = tc.Surface(p); return q.x == p.x && q.z == p.z && p.y <= q.y; } if (IsBox) { Box(out var c, out var h); var lp = transform.InverseTransformPoint(p) - c; return Math.Abs(lp.x) <= h.x && Math.Abs(lp.y) <= h.y && Math.Abs(lp.z) <= h.z; } Capsule(out var a, out var b, out float r); return (Physics.ClosestOnSegment(a, b, p) - p).sqrMagnitude <= r * r; }
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { bool ok = Physics.CastShape(this, ray.origin, ray.direction, 0, maxDistance, out hit); return ok; }
         internal bool Live => !m_Destroyed && enabled && m_GO != null && m_GO.activeInHierarchy;
     }
@@ -112,6 +113,30 @@ namespace UnityEngine
         public TerrainData terrainData { get; set; }
         internal override bool IsBox => true;
         internal override void Box(out Vector3 c, out Vector3 h) { var s = terrainData != null ? terrainData.size : Vector3.zero; h = s * 0.5f; c = h; }
+        float Cell => Math.Min(terrainData.size.x, terrainData.size.z) / (terrainData.heightmapResolution - 1);
+        // the height surface in world space (a terrain is neither rotated nor scaled) at p's x/z, clamped to the terrain's area
+        internal Vector3 Surface(Vector3 p)
+        {
+            var o = transform.position; var s = terrainData.size; float x = Mathf.Clamp(p.x, o.x, o.x + s.x), z = Mathf.Clamp(p.z, o.z, o.z + s.z);
+            return new Vector3(x, o.y + terrainData.GetInterpolatedHeight((x - o.x) / s.x, (z - o.z) / s.z), z);
+        }
+        // where a ray (d normalised) coming from above first meets the surface; none when it starts below it
+        internal bool Cast(Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
+        {
+            t = 0; normal = Vector3.up; if (terrainData == null) return false; var org = transform.position; var s = terrainData.size; float t0 = 0, t1 = max;
+            foreach (int i in new[] { 0, 2 })
+            {
+                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < org[i] || o[i] > org[i] + s[i]) return false; continue; }
+                float a = (org[i] - o[i]) / d[i], b = (org[i] + s[i] - o[i]) / d[i]; if (a > b) (a, b) = (b, a); t0 = Math.Max(t0, a); t1 = Math.Min(t1, b); if (t0 > t1) return false;
+            }
+            float Above(float at) { var p = o + d * at; return p.y - Surface(p).y; }
+            float lo = t0, hi = t0, horiz = new Vector2(d.x, d.z).magnitude; if (Above(t0) < 0) return false;
+            if (horiz < 1e-6f) { if (d.y >= 0) return false; hi = t0 + Above(t0) / -d.y; if (hi > t1) return false; lo = hi; }
+            else for (float step = Cell * 0.5f / horiz; ; lo = hi) { if (lo >= t1) return false; hi = Math.Min(lo + step, t1); if (Above(hi) <= 0) break; }
+            for (int i = 0; i < 24 && hi - lo > 1e-5f; i++) { float mid = (lo + hi) * 0.5f; if (Above(mid) > 0) lo = mid; else hi = mid; }
+            t = hi; var at = o + d * t; float e = Cell * 0.5f;
+            normal = new Vector3(Surface(at - Vector3.right * e).y - Surface(at + Vector3.right * e).y, 2 * e, Surface(at - Vector3.forward * e).y - Surface(at + Vector3.forward * e).y).normalized; return true;
+        }
     }
 
     internal sealed class TriangleGrid
@@ -220,11 +245,11 @@ namespace UnityEngine
             // horizontal: push out of solid colliders the capsule would enter (ignoring what is under the feet)
             foreach (var col in Physics.Solid(this))
             {
-                if (col is MeshCollider mesh && mesh.Grid() != null) continue; // triangle meshes act as ground only
+                if (col is TerrainCollider || col is MeshCollider mesh && mesh.Grid() != null) continue; // terrains and triangle meshes act as ground only
                 var c = C(pos); var a = c + Vector3.up * (hh - r); var b = c - Vector3.up * (hh - r - Math.Max(stepOffset, 0.05f));
                 if (b.y > a.y) b = a;
-                var sp = Physics.SegmentClosest(col, a, b, out var onShape); var d = sp - onShape; d.y = 0; float m = d.magnitude;
-                if (col.Inside(sp) || m < r) { var n = m > 1e-5f ? d / m : -new Vector3(motion.x, 0, motion.z).normalized; if (n.sqrMagnitude < 1e-6f) continue; pos += n * (r - (col.Inside(sp) ? -m : m)); flags |= CollisionFlags.Sides; }
+                var sp = Physics.SegmentClosest(col, a, b, out var onShape); var d = sp - onShape; float gap = d.magnitude; d.y = 0; float m = d.magnitude;
+                if (col.Inside(sp) || gap < r) { var n = m > 1e-5f ? d / m : -new Vector3(motion.x, 0, motion.z).normalized; if (n.sqrMagnitude < 1e-6f) continue; pos += n * (r - (col.Inside(sp) ? -m : m)); flags |= CollisionFlags.Sides; }
             }
             // vertical with ground: highest solid surface under the feet, or y = 0
             pos.y += motion.y; float footOffset = center.y * Math.Abs(t.lossyScale.y) - hh; float foot = pos.y + footOffset;
@@ -306,6 +331,11 @@ namespace UnityEngine
         internal static bool CastShape(Collider c, Vector3 o, Vector3 d, float r, float max, out RaycastHit hit)
         {
             hit = default; d = d.normalized; if (d.sqrMagnitude < 1e-12f) return false; float t; Vector3 n;
+            if (c is TerrainCollider terrain)
+            {
+                if (!terrain.Cast(o, d, max + r, out t, out n)) return false;
+                hit.m_Point = o + d * t; hit.m_Collider = c; hit.m_Normal = n; hit.m_Distance = Math.Max(0, t - r); return hit.m_Distance <= max;
+            }
             if (c is MeshCollider mc && mc.Grid() is TriangleGrid g)
             {
                 var tr = c.transform; var w2l = tr.worldToLocalMatrix;

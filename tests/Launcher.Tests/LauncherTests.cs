@@ -27,6 +27,10 @@ public class AccountApiTests
         AuthResult result = Api.Authenticate(false, user, null, "parola123", CancellationToken.None);
         Assert.Equal(64, result.Response.token.Length);
         Assert.Null(result.Response.account.character);
+        int status;                                                                  // the game stores a profile: the account has a character
+        new Net(false).Post(new Uri("https://accounts.example/bradaza_api/profile_save.php"), Encoding.UTF8.GetBytes("{\"profile\":{\"gold\":5,\"lastHeroId\":\"\",\"localProfileId\":\"\",\"heroes\":[]}}"), result.Response.token, CancellationToken.None, out status);
+        Assert.Equal(200, status);
+        Assert.NotNull(Api.Authenticate(false, user, null, "parola123", CancellationToken.None).Response.account.character);
     }
 
     [Fact]

@@ -24,6 +24,7 @@ namespace UnityEngine
         public Mesh mesh { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         public struct MinMaxCurve

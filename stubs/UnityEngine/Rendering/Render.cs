@@ -301,6 +301,7 @@ namespace UnityEngine
         public int alphamapWidth { get; private set; } = 16; public int alphamapHeight { get; private set; } = 16;
         public TerrainLayer[] terrainLayers { get; set; } = new TerrainLayer[0];
         public int alphamapLayers => terrainLayers.Length;
+        public void SetHeights(int xBase, int yBase, float[,] h) { for (int y = 0; y < h.GetLength(0); y++) for (int x = 0; x < h.GetLength(1); x++) heights[yBase + y, xBase + x] = h[y, x]; }
         public float[,] GetHeights(int xBase, int yBase, int width, int height) { var r = new float[height, width]; for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) r[y, x] = heights[yBase + y, xBase + x]; return r; }
         public float[,,] GetAlphamaps(int x, int y, int width, int height)
         {

@@ -2,11 +2,13 @@
 using System.Linq;
 using Bradaza.Account;
 using Bradaza.HeroRoom.R53;
+using Bradaza.MainMenu;
 using Bradaza.Online.R76226;
 using Bradaza.Player;
 using Bradaza.Progression;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Bradaza.Tests.Game
@@ -69,6 +71,14 @@ namespace Bradaza.Tests.Game
             var stored = GameHost.Post(GameHost.Api + "session_profile.php", new { }, token).GetProperty("profile");
             Assert.Equal("Azhar", stored.GetProperty("lastHeroId").GetString()); Assert.Equal(321, stored.GetProperty("gold").GetInt32());
             Assert.Equal(new[] { "Dorn:3:10", "Azhar:1:0" }, stored.GetProperty("heroes").EnumerateArray().Select(h => h.GetProperty("heroId").GetString() + ":" + h.GetProperty("level") + ":" + h.GetProperty("experience")));
+
+            var rows = Object.FindAnyObjectByType<BradazaMainMenuR34>().transform.Find("Authenticated_Menu_Content").GetComponentsInChildren<Button>();   // enter the world again
+            game.Click((RectTransform)rows.Single(r => r.name == "Menu_DÜNYAYA_GİR").transform);
+            Assert.True(game.StepUntil(() => SceneManager.GetActiveScene().name == "Bradaza_LargeWorld_R26_AcikDunya 1", 10));
+            var again = new GameObject("GT_Hero", typeof(HeroProgression)).AddComponent<BradazaProfileR32>();
+            Assert.False(account.IsSceneProfileReadyR37);                                                // the new scene's profile: not yet the cloud's
+            Assert.True(game.StepUntil(() => account.IsSceneProfileReadyR37));
+            Assert.Equal("Azhar", again.SavedHeroId); Assert.Equal(321, again.Gold);
         }
 
         [Fact, Step(23)]

@@ -21,10 +21,10 @@ public sealed class BradazaAccountRuntimeR33:MonoBehaviour,IBradazaRoomProfileR4
     public bool IsAuthenticated{get;private set;}
     public string AccountId{get;private set;}
     public string Username{get;private set;}
-    public bool IsSceneProfileReadyR37{get;private set;}
+    public bool IsSceneProfileReadyR37=>applied!=null&&applied==FindAnyObjectByType<BradazaProfileR32>();
     public string LauncherStatusR35{get;private set;}
     public string RoomTokenR53=>IsAuthenticated?session:null;
-    string session; BradazaCloudProfileR33 cloud; BradazaProfileR32 tried; int generation;
+    string session; BradazaCloudProfileR33 cloud; BradazaProfileR32 tried,applied; int generation;
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)] private static void Boot(){ if(Instance!=null)return; var go=new GameObject(nameof(BradazaAccountRuntimeR33)); DontDestroyOnLoad(go); go.AddComponent<BradazaAccountRuntimeR33>(); }
     void Awake(){ if(Instance!=null&&Instance!=this){Destroy(gameObject);return;} Instance=this; gameObject.AddComponent<BradazaLauncherBridgeR35>().Begin(this); }
     void OnDestroy(){ if(Instance==this)Instance=null; }
@@ -35,7 +35,7 @@ public sealed class BradazaAccountRuntimeR33:MonoBehaviour,IBradazaRoomProfileR4
         Clear("Hesap profili yükleniyor…");session=token;StartCoroutine(LoadProfile(generation));return true;
     }
     public void FailLauncherSessionR35(string message){ Clear(message); }
-    void Clear(string status){ generation++;IsAuthenticated=IsSceneProfileReadyR37=false;session=AccountId=Username=null;cloud=null;tried=null;SetLauncherStatusR35(status); }
+    void Clear(string status){ generation++;IsAuthenticated=false;session=AccountId=Username=null;cloud=null;tried=applied=null;SetLauncherStatusR35(status); }
     IEnumerator LoadProfile(int expected){
         BradazaAccountReplyR33 reply=null;string error=null;
         yield return Post("session_profile.php","{}",session,(json,failure)=>{error=failure;reply=Parse<BradazaAccountReplyR33>(json);});
@@ -47,7 +47,7 @@ public sealed class BradazaAccountRuntimeR33:MonoBehaviour,IBradazaRoomProfileR4
     void Update(){
         if(!IsAuthenticated||IsSceneProfileReadyR37||cloud==null)return;
         var scene=FindAnyObjectByType<BradazaProfileR32>();if(scene==null||!scene.IsInitialized||scene==tried)return;tried=scene;
-        if(scene.ApplyCloudSnapshotR33(cloud))IsSceneProfileReadyR37=true;else Debug.LogWarning("[BRADAZA R33] Hesap profili sahneye uygulanamadı.",scene);
+        if(scene.ApplyCloudSnapshotR33(cloud))applied=scene;else Debug.LogWarning("[BRADAZA R33] Hesap profili sahneye uygulanamadı.",scene);
     }
     public BradazaCloudProfileR33 ReadRoomProfileR40(){ return IsAuthenticated?cloud:null; }
     public IEnumerator SaveBeforeMenuR54(Action<bool,string> complete){

@@ -143,7 +143,7 @@ namespace Bradaza.Moba.R76
             if(practice.Preparing&&practice.Navigation!=null&&!practice.Navigation.Ready)lobbyStatus.text+=" · %"+Mathf.RoundToInt(practice.Navigation.Progress*100);
             lobbyDetail.text=string.IsNullOrEmpty(practice.Problem)?"Hazır kahraman havuzu: "+practice.AvailableHeroes+" · Üst 1 / orta 1 / alt 2\n"+practice.RosterSummaryR76208+"\nSeviye 1 · 400 altın · P: üs mağazası · Tab: skor.":Short(practice.Problem,310)+"\nAyrıntı: Console / R76.8 hazırlık raporu.";
             begin.interactable=!practice.Preparing && !practice.BotsReady && match.Player!=null && match.Player.IsAlive;
-            begin.GetComponentInChildren<Text>().text=practice.Preparing?"HAZIRLANIYOR…":match.Running?"BOTLARI YENİDEN DENE":"BOTLARLA ANTRENMAN";
+            begin.GetComponentInChildren<Text>(true).text=practice.Preparing?"HAZIRLANIYOR…":match.Running?"BOTLARI YENİDEN DENE":"BOTLARLA ANTRENMAN";
             for(int i=0;i<3;i++){lanes[i].interactable=difficulties[i].interactable=!practice.Preparing&&!practice.BotsReady;lanes[i].targetGraphic.color=practice.PlayerLane==i?new Color(.1f,.43f,.52f):new Color(.13f,.2f,.24f);difficulties[i].targetGraphic.color=(int)practice.Difficulty==i?new Color(.1f,.43f,.52f):new Color(.13f,.2f,.24f);}
             if(!scores.activeSelf) return;
             scoreTitle.text=practice.Finished?practice.Status+" · "+BradazaMobaPracticeRulesR768.Clock(match.Elapsed):"4v4 SKOR TABLOSU";
