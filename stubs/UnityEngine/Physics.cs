@@ -65,7 +65,7 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p)
         {
-            if (this is TerrainCollider tc && tc.terrainData != null) { var q = tc.Surface(p); return q.x == p.x && q.z == p.z && p.y <= q.y ? p : q; }
+            if (this is TerrainCollider tc && tc.terrainData != null) return Inside(p) ? p : tc.Surface(p);
             if (IsBox) { Box(out var c, out var h); var t = transform; var lp = t.InverseTransformPoint(p) - c; var cl = new Vector3(Mathf.Clamp(lp.x, -h.x, h.x), Mathf.Clamp(lp.y, -h.y, h.y), Mathf.Clamp(lp.z, -h.z, h.z)); return t.TransformPoint(cl + c); }
             Capsule(out var a, out var b, out float r); var s = Physics.ClosestOnSegment(a, b, p); var d = p - s; return d.magnitude <= r ? p : s + d.normalized * r;
         }

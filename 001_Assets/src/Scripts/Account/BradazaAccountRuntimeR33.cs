@@ -21,7 +21,7 @@ public sealed class BradazaAccountRuntimeR33:MonoBehaviour,IBradazaRoomProfileR4
     public bool IsAuthenticated{get;private set;}
     public string AccountId{get;private set;}
     public string Username{get;private set;}
-    public bool IsSceneProfileReadyR37=>applied!=null&&applied==FindAnyObjectByType<BradazaProfileR32>();
+    public bool IsSceneProfileReadyR37=>applied!=null;
     public string LauncherStatusR35{get;private set;}
     public string RoomTokenR53=>IsAuthenticated?session:null;
     string session; BradazaCloudProfileR33 cloud; BradazaProfileR32 tried,applied; int generation;
