@@ -187,7 +187,9 @@ namespace Bradaza.Combat
                 renderer.receiveShadows = false;
                 if (smokeMaterial != null)
                 {
-                    var smokeParticles = go.AddComponent<ParticleSystem>();
+                    var smokeObject = new GameObject(meteor.mesh.name + "_Smoke");
+                    smokeObject.transform.SetParent(go.transform, false);
+                    var smokeParticles = smokeObject.AddComponent<ParticleSystem>();
                     smokeParticles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                     var main = smokeParticles.main;
                     main.loop = true; main.duration = 1f; main.simulationSpace = ParticleSystemSimulationSpace.World;
