@@ -47,4 +47,5 @@ void LateUpdate(){if(whip!=null&&whip.enabled&&whipBones!=null)for(int i=0;i<whi
 public void StopAllEffects(){EndAction();foreach(var p in new[]{maneFire,swordFire,breath}){if(p!=null)p.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);}foreach(var g in transient)if(g!=null)Destroy(g);transient.Clear();}
 public void SetPaused(bool paused){foreach(var p in new[]{maneFire,swordFire,breath}){if(p==null)continue;if(paused&&p.isPlaying)p.Pause();else if(!paused&&p.isPaused)p.Play();}}
 void OnDisable(){StopAllEffects();}
+void OnEnable(){if(!initialized)return;if(maneFire!=null)maneFire.Play();if(swordFire!=null)swordFire.Play();}
 }}
