@@ -230,12 +230,12 @@ namespace Bradaza.Combat
         {
             GameObject prefab = Resources.Load<GameObject>("BradazaCommanderR10/Arrow");
             if (prefab == null) { Debug.LogError("[BRADAZA R10] Arrow prefab eksik; kurulum 10'u calistir."); yield break; }
-            projectile = UnityEngine.Object.Instantiate(prefab); UnityEngine.Object.Destroy(projectile, 3);
+            GameObject arrow = UnityEngine.Object.Instantiate(prefab); UnityEngine.Object.Destroy(arrow, 3); projectile = arrow;
             Vector3 start = visual.ArrowPoint, end = target != null ? target.AimPoint : start + transform.forward * 10;
             float flight = Mathf.Clamp(Vector3.Distance(start,end)/35f,0.08f,0.55f);
-            for (float t=0;t<flight;t+=Time.deltaTime) { if (target==null || !target.IsAlive) break; end=target.AimPoint; Vector3 p=Vector3.Lerp(start,end,t/flight); Vector3 d=end-p;projectile.transform.position=p; if(d.sqrMagnitude>0.0001f)projectile.transform.rotation=Quaternion.LookRotation(d); yield return null; }
+            for (float t=0;t<flight;t+=Time.deltaTime) { if (target==null || !target.IsAlive) break; end=target.AimPoint; Vector3 p=Vector3.Lerp(start,end,t/flight); Vector3 d=end-p;arrow.transform.position=p; if(d.sqrMagnitude>0.0001f)arrow.transform.rotation=Quaternion.LookRotation(d); yield return null; }
             if (target!=null && target.IsAlive) { float before=target.CurrentHealth; target.ApplyDamage(new DamageInfo(gameObject,damage,target.AimPoint,BradazaDamageKind.HeroRanged,sourceAttack)); if(pin && target.IsAlive && target.CurrentHealth<before){BradazaStatusSourceR40.Apply(gameObject,0,delegate{ target.ApplyRoot(pinDuration); }); BradazaCommanderPinFxR10.Show(target,pinDuration); GameSignals.RaiseMessage($"Kilitleyen Ok: {pinDuration:0} sn hareket kilidi.");}}
-            if(projectile!=null)UnityEngine.Object.Destroy(projectile);projectile=null;
+            if(arrow!=null)UnityEngine.Object.Destroy(arrow); if(projectile==arrow)projectile=null;
         }
 
         void CancelAction()
