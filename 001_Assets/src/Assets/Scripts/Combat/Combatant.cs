@@ -369,12 +369,14 @@ namespace Bradaza.Combat
             if (progression != null) progression.Changed += OnLevelChanged;
             playerCombatR60 = GetComponent<PlayerCombatController>();
             abilitiesR60 = GetComponent<AbilityController>();
+            EnsureStatusRoutine();
         }
 
         private void OnDisable()
         {
             BradazaVisionRulesR762.ActorDisabled(this);
             if (progression != null) progression.Changed -= OnLevelChanged;
+            statusRoutine = null;
         }
 
         private void Update()
