@@ -14,6 +14,7 @@ namespace Bradaza.Combat
         readonly Dictionary<Color32, Material> materials = new Dictionary<Color32, Material>();
         readonly Dictionary<Color32, Material> iceMaterials = new Dictionary<Color32, Material>();
         Mesh iceCrystalMesh;
+        readonly List<GameObject> liveEffectRoots = new List<GameObject>();
 
         public GameObject CreateFlyingAxe(Color color)
         {
@@ -297,7 +298,7 @@ namespace Bradaza.Combat
             Vector3 right = Vector3.Cross(Vector3.up, direction).normalized;
             if (right.sqrMagnitude < 0.01f) right = Vector3.right;
             Vector3 up = Vector3.Cross(direction, right).normalized;
-            var root = new GameObject(frost ? "DragonFrostBreathVfx" : "DragonFireBreathVfx");
+            var root = EffectRoot(frost ? "DragonFrostBreathVfx" : "DragonFireBreathVfx");
             var particles = new Transform[30];
             var phases = new float[30];
             var lateral = new float[30];
@@ -355,7 +356,7 @@ namespace Bradaza.Combat
 
         IEnumerator DragonAreaRoutine(Vector3 center, float radius, Color color, float duration, bool frost)
         {
-            var root = new GameObject(frost ? "DragonIceStormVfx" : "DragonBurningFieldVfx");
+            var root = EffectRoot(frost ? "DragonIceStormVfx" : "DragonBurningFieldVfx");
             root.transform.position = center;
             int particleCount = frost ? 26 : 34;
             var particles = new Transform[particleCount];
@@ -416,7 +417,7 @@ namespace Bradaza.Combat
 
         IEnumerator FlameDashTrailRoutine(Vector3 start, Vector3 destination, Color color, float duration)
         {
-            var root = new GameObject("FlameDashTrailVfx");
+            var root = EffectRoot("FlameDashTrailVfx");
             var material = GetMaterial(color);
             var flames = new Transform[18];
             for (int index = 0; index < flames.Length; index++)
@@ -450,7 +451,7 @@ namespace Bradaza.Combat
         IEnumerator FlameVortexRoutine(Transform owner, Color color, float radius, float duration)
         {
             if (owner == null) yield break;
-            var root = new GameObject("FlameVortexVfx");
+            var root = EffectRoot("FlameVortexVfx");
             root.transform.SetParent(owner, false);
             var material = GetMaterial(color);
             var flames = new Transform[24];
@@ -488,7 +489,7 @@ namespace Bradaza.Combat
         IEnumerator InfernoArmorRoutine(Transform owner, Color color, float duration)
         {
             if (owner == null) yield break;
-            var root = new GameObject("InfernoArmorVfx");
+            var root = EffectRoot("InfernoArmorVfx");
             root.transform.SetParent(owner, false);
             var material = GetMaterial(Color.Lerp(color, Color.yellow, 0.28f));
             var flames = new Transform[14];
@@ -520,7 +521,7 @@ namespace Bradaza.Combat
 
         IEnumerator MeteorRoutine(Vector3 destination, Color color, float radius, float fallDuration)
         {
-            var root = new GameObject("MeteorVfx");
+            var root = EffectRoot("MeteorVfx");
             var warningMaterial = GetMaterial(color);
             var markers = new Transform[28];
             for (int index = 0; index < markers.Length; index++)
@@ -561,7 +562,7 @@ namespace Bradaza.Combat
         IEnumerator StatusAuraRoutine(Transform owner, Color color, float duration)
         {
             if (owner == null) yield break;
-            var root = new GameObject("FrostWeaknessAuraVfx");
+            var root = EffectRoot("FrostWeaknessAuraVfx");
             root.transform.SetParent(owner, false);
             var material = GetIceMaterial(color);
             var shards = new Transform[7];
@@ -591,7 +592,7 @@ namespace Bradaza.Combat
         IEnumerator FreezeCageRoutine(Transform owner, Color color, float duration)
         {
             if (owner == null) yield break;
-            var root = new GameObject("FrozenTargetVfx");
+            var root = EffectRoot("FrozenTargetVfx");
             root.transform.SetParent(owner, false);
             var material = GetIceMaterial(Color.Lerp(color, Color.white, 0.22f));
             var shards = new Transform[12];
@@ -637,7 +638,7 @@ namespace Bradaza.Combat
             direction.y = 0f;
             direction = direction.sqrMagnitude > 0.001f ? direction.normalized : Vector3.forward;
             Vector3 side = Vector3.Cross(Vector3.up, direction).normalized;
-            var root = new GameObject("FrostCrystalPathVfx");
+            var root = EffectRoot("FrostCrystalPathVfx");
             var material = GetIceMaterial(color);
 
             for (int step = 0; step < 9; step++)
@@ -678,6 +679,7 @@ namespace Bradaza.Combat
         {
             var orb = UsesMageR07 ? BradazaMageFxR07.Projectile(true, color) : null;
             if (orb == null) orb = CreateFrostOrb(color);
+            liveEffectRoots.Add(orb);
             var start = destination + Vector3.up * 10f + Random.insideUnitSphere * 0.8f;
             start.y = destination.y + 10f;
             orb.transform.position = start;
@@ -697,7 +699,7 @@ namespace Bradaza.Combat
 
         IEnumerator ShockwaveRoutine(Vector3 center, Color color, float maximumRadius, float duration)
         {
-            var root = new GameObject("ShockwaveVfx");
+            var root = EffectRoot("ShockwaveVfx");
             root.transform.position = center;
             var material = GetMaterial(color);
             var markers = new Transform[20];
@@ -726,7 +728,7 @@ namespace Bradaza.Combat
 
         IEnumerator DebrisRoutine(Vector3 center, Color color, int count, float duration)
         {
-            var root = new GameObject("ImpactDebrisVfx");
+            var root = EffectRoot("ImpactDebrisVfx");
             root.transform.position = center;
             var material = GetMaterial(color);
             var pieces = new Transform[count];
@@ -758,7 +760,7 @@ namespace Bradaza.Combat
         IEnumerator LightningShockRoutine(Vector3 origin, Vector3 destination, Color color, float duration)
         {
             duration = Mathf.Max(0.12f, duration);
-            var root = new GameObject("ElectricShockVfx");
+            var root = EffectRoot("ElectricShockVfx");
             var glowMaterial = GetMaterial(color);
             var coreMaterial = GetMaterial(Color.Lerp(color, Color.white, 0.86f));
             var outer = CreateBolt(root.transform, glowMaterial, 0.24f);
@@ -825,7 +827,7 @@ namespace Bradaza.Combat
 
         IEnumerator LightningRoutine(Vector3 impactPoint, Color color)
         {
-            var root = new GameObject("LightningVfx");
+            var root = EffectRoot("LightningVfx");
             var material = GetMaterial(color);
             var mainBolt = CreateBolt(root.transform, material, 0.19f);
             var branchA = CreateBolt(root.transform, material, 0.07f);
@@ -865,7 +867,7 @@ namespace Bradaza.Combat
         IEnumerator AuraRoutine(Transform owner, Color color, float duration)
         {
             if (owner == null) yield break;
-            var root = new GameObject("BerserkerAuraVfx");
+            var root = EffectRoot("BerserkerAuraVfx");
             root.transform.SetParent(owner, false);
             var material = GetMaterial(color);
             var orbs = new Transform[10];
@@ -1000,8 +1002,19 @@ namespace Bradaza.Combat
             return piece;
         }
 
+        GameObject EffectRoot(string objectName)
+        {
+            liveEffectRoots.RemoveAll(root => root == null);
+            var effectRoot = new GameObject(objectName);
+            liveEffectRoots.Add(effectRoot);
+            return effectRoot;
+        }
+
         void OnDestroy()
         {
+            foreach (var effectRoot in liveEffectRoots)
+                if (effectRoot != null) Destroy(effectRoot);
+            liveEffectRoots.Clear();
             foreach (var material in materials.Values)
                 if (material != null) Destroy(material);
             materials.Clear();
