@@ -312,7 +312,9 @@ namespace Bradaza.Combat
             if(controller!=null&&controller.enabled&&gameObject.activeInHierarchy)
                 controller.Move(offset);
             else if(rigidBody!=null&&rigidBody.isKinematic&&gameObject.activeInHierarchy)
-                rigidBody.position+=offset;
+            {
+                transform.position+=offset;rigidBody.position=transform.position;
+            }
             else transform.position+=offset;
         }
 
