@@ -33,9 +33,9 @@ namespace Bradaza.Combat
             {
                 int next = (i + 1) % sides;
 
-                AddTriangle(vertices, triangles, uvs, bottom, lowerRing[next], lowerRing[i]);
-                AddQuad(vertices, triangles, uvs, lowerRing[i], lowerRing[next], upperRing[next], upperRing[i]);
-                AddTriangle(vertices, triangles, uvs, upperRing[i], upperRing[next], tip);
+                AddTriangle(vertices, triangles, uvs, bottom, lowerRing[i], lowerRing[next]);
+                AddQuad(vertices, triangles, uvs, lowerRing[i], upperRing[i], upperRing[next], lowerRing[next]);
+                AddTriangle(vertices, triangles, uvs, upperRing[i], tip, upperRing[next]);
             }
 
             var mesh = new Mesh { name = "Bradaza_FacetedIceCrystal" };
