@@ -886,7 +886,7 @@ namespace Bradaza.Combat
                 foreach (Targetable targetable in Object.FindObjectsByType<Targetable>())
                 {
                     Combatant target = targetable.Combatant;
-                    if (target == null || !target.IsAlive || !SourceCanAffectR76212(target, sourceAttack)) continue;
+                    if (target == null || !target.IsAlive || !Combatant.AreEnemiesR29(combatant, target) || !SourceCanAffectR76212(target, sourceAttack)) continue;
                     Vector3 offset = target.transform.position - origin; offset.y = 0f;
                     float projection = Vector3.Dot(offset, direction);
                     if (projection < 0f || projection > length) continue;
@@ -962,7 +962,7 @@ namespace Bradaza.Combat
             foreach (Targetable targetable in Object.FindObjectsByType<Targetable>())
             {
                 Combatant target = targetable.Combatant;
-                if (target == null || !target.IsAlive || !SourceCanAffectR76212(target, sourceAttack) || FlatDistance(transform.position, target.transform.position) > ability.EffectRadius)
+                if (target == null || !target.IsAlive || !Combatant.AreEnemiesR29(combatant, target) || !SourceCanAffectR76212(target, sourceAttack) || FlatDistance(transform.position, target.transform.position) > ability.EffectRadius)
                 {
                     continue;
                 }
@@ -1022,7 +1022,7 @@ namespace Bradaza.Combat
                 foreach (Targetable targetable in Object.FindObjectsByType<Targetable>())
                 {
                     Combatant candidate = targetable.Combatant;
-                    if (candidate == null || candidate == combatant || !candidate.IsAlive || FlatDistance(hitPoint, candidate.transform.position) > ability.EffectRadius || !already.Add(candidate)) continue;
+                    if (candidate == null || candidate == combatant || !candidate.IsAlive || !Combatant.AreEnemiesR29(combatant, candidate) || FlatDistance(hitPoint, candidate.transform.position) > ability.EffectRadius || !already.Add(candidate)) continue;
                     BradazaBurnStatusR09.Hit(gameObject, candidate, damage * .45f, attackDamage, BradazaFireHitR09.Fireball, sourceAttack);
                 }
                 vfx.PlayFireImpact(hitPoint, ability.AccentColor, Mathf.Max(1.25f, ability.EffectRadius));
@@ -1239,7 +1239,7 @@ namespace Bradaza.Combat
             foreach (Targetable targetable in Object.FindObjectsByType<Targetable>())
             {
                 var target = targetable.Combatant;
-                if (target == null || target == combatant || !target.IsAlive || hit.Contains(target)) continue;
+                if (target == null || target == combatant || !target.IsAlive || !Combatant.AreEnemiesR29(combatant, target) || hit.Contains(target)) continue;
                 float distance = exactCenter ? FlatDistance(center, target.transform.position) : BradazaCombatGeometry.FlatDistanceToBody(center, target);
                 if (distance > radius) continue; hit.Add(target);
                 if (BradazaBurnStatusR09.Hit(gameObject, target, damage, combatant.AttackDamage, skill, sourceAttack)) applied++;
