@@ -125,7 +125,11 @@ namespace Talmelix.DorrobexLauncher
             changeAccount = FlatButton("Hesabı değiştir", async () => await SignOut());
             changeAccount.Visible = false;
             retry = new GoldButton { Text = "Yeniden dene", Visible = false };
-            retry.Click += async (_, __) => { if (releaseReady) await TryLaunch(); else await CheckUpdate(); };
+            retry.Click += async (_, __) =>
+            {
+                try { if (releaseReady) await TryLaunch(); else await CheckUpdate(); }
+                catch (Exception caught) { retry.Visible = true; update = new UpdateProgress { Message = Friendly(caught, true), Completed = 0, Total = 0 }; Invalidate(); }
+            };
             Controls.Add(retry);
             LinkLabel news = Link("Duyurular", () => OpenWeb(config.newsUrl));
             news.Name = "News";
@@ -328,7 +332,13 @@ namespace Talmelix.DorrobexLauncher
                 else
                 {
                     launching = true;
-                    await CheckUpdate();
+                    try { await CheckUpdate(); }
+                    catch (Exception caught)
+                    {
+                        launching = false;
+                        retry.Visible = true;
+                        feedback.Text = Friendly(caught, true);
+                    }
                 }
             }
             catch (Exception caught)
