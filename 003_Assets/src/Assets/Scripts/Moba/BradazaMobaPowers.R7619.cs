@@ -105,7 +105,7 @@ namespace Bradaza.Moba.R76
         void Update()
         {
             if (closed || Practice == null) return;
-            if (!Practice.Live) { if (begun) Finish(); return; }
+            if (!Practice.Live) { if (begun) { begun = false; Finish(); } return; }
             if (!begun) { begun = true; Rules.Begin(); ids.Clear(); nextId = 0; }
             Rules.Tick(Time.time);
             if (SourcesReady && Time.time >= botAt) { botAt = Time.time + 2; TryBot(); }
