@@ -71,6 +71,7 @@ namespace Bradaza.Moba.R76
         private int draftLaneR76208 = -1;
         private bool committedR76208;
         private bool onlineR76226;
+        private int onlineSlotR76226 = -1;
         public int RosterSeedR76208 { get; private set; }
         public int RosterNumberR76208 { get; private set; }
         public string[] RosterIdsR76208 { get { return draftR76208 == null ? new string[0] : (string[])draftR76208.Clone(); } }
@@ -144,7 +145,7 @@ namespace Bradaza.Moba.R76
             {
                 if (string.IsNullOrEmpty(localRoster[i]) || i != localSlot && !templatesR76208.ContainsKey(localRoster[i])) return false;
             }
-            onlineR76226 = true; PlayerLane = BradazaMobaPracticeRulesR768.LaneForSlot(localSlot);
+            onlineR76226 = true; onlineSlotR76226 = localSlot; PlayerLane = BradazaMobaPracticeRulesR768.LaneForSlot(localSlot);
             draftR76208 = (string[])localRoster.Clone(); draftPlayerR76208 = localId; draftLaneR76208 = PlayerLane;
             RosterSummaryR76208 = "Sunucu kadrosu · oda oyuncuları ve sunucu botları";
             Begin(); return Preparing || BotsReady;
@@ -166,7 +167,7 @@ namespace Bradaza.Moba.R76
                     { Fail((side == 0 ? "Mavi" : "Kırmızı") + " üs / " + BradazaMobaPracticeRulesR768.Lanes[l] + " çıkışı kapalı."); yield break; }
                 }
             Seats.Clear();
-            int playerSlot = BradazaMobaPracticeRulesR768.PlayerSlot(PlayerLane);
+            int playerSlot = onlineR76226 ? onlineSlotR76226 : BradazaMobaPracticeRulesR768.PlayerSlot(PlayerLane);
             HeroRosterController roster = Match.Player.GetComponent<HeroRosterController>();
             HeroDefinition playerHero = roster != null ? roster.CurrentHero : null;
             Seats.Add(new Seat { actor = Match.Player, side = 0, slot = playerSlot, lane = PlayerLane, title = playerHero != null ? playerHero.DisplayName : "Oyuncu", portrait = playerHero != null ? BradazaHeroUiR31.Portrait(playerHero.HeroId) : null });
@@ -473,7 +474,7 @@ namespace Bradaza.Moba.R76
             if (!actor.IsAlive || !actor.CanAct || actor.LastDamagedAtR29 > recallDamageTime || Flat(actor.transform.position, recallPosition) > .25f || (caster != null && (caster.IsCasting || caster.IsTargeting)))
             { recallEnd = 0; GameSignals.RaiseMessage("Üsse dönüş kesildi."); return; }
             if (Time.time < recallEnd) return; recallEnd = 0;
-            if (!TrySpawn(0, BradazaMobaPracticeRulesR768.PlayerSlot(PlayerLane), out Vector3 point)) { GameSignals.RaiseMessage("Üs doğma noktası dolu; dönüş iptal edildi."); return; }
+            if (!TrySpawn(0, onlineR76226 ? onlineSlotR76226 : BradazaMobaPracticeRulesR768.PlayerSlot(PlayerLane), out Vector3 point)) { GameSignals.RaiseMessage("Üs doğma noktası dolu; dönüş iptal edildi."); return; }
             CharacterController c = actor.GetComponent<CharacterController>(); bool cEnabled = c != null && c.enabled; if (cEnabled) c.enabled = false; actor.transform.position = point; Physics.SyncTransforms(); if (cEnabled) c.enabled = true; BradazaMobaTravelR76.CenterPracticePlayerR768();
         }
         public Vector3 BasePoint(int side)
