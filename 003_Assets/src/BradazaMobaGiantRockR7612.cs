@@ -44,7 +44,7 @@ namespace Bradaza.Moba.R76
                         if (c != null && (c == owner.Actor || !c.IsAlive || !Combatant.AreEnemiesR29(owner.Actor, c))) continue;
                         if (hits[h].distance < nearest) { nearest = hits[h].distance; nearestHit = hits[h]; }
                     }
-                    if (!float.IsPositiveInfinity(nearest)) { Impact(nearestHit.point - delta.normalized * 0.08f); return; }
+                    if (!float.IsPositiveInfinity(nearest)) { Impact(nearest <= 0f ? previous : nearestHit.point - delta.normalized * 0.08f); return; }
                 }
                 previous = p;
             }
