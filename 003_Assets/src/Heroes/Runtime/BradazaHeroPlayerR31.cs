@@ -40,7 +40,7 @@ namespace Bradaza.Heroes.R31 {
         while(tick<ticks&&Time.time>=tickTime){ tick++; tickTime=start+tick*aiInterval; FieldTargetsR52(point,radius,delegate(Combatant enemy){ Deal(enemy, factor, kind, snapshot, false, sourceAttack); }); }
         yield return new WaitForSeconds(.05f);
       }
-      if(tick<ticks&&Actor.IsAlive) FieldTargetsR52(point,radius,delegate(Combatant enemy){});
+      while(tick<ticks&&Actor.IsAlive){ tick++; FieldTargetsR52(point,radius,delegate(Combatant enemy){ Deal(enemy, factor, kind, snapshot, false, sourceAttack); }); }
     }
 
     IEnumerator DragonBreathR33(HeroSkillR31 skill, Vector3 point, int token, BradazaSourceAttackR76212 sourceAttack) {
