@@ -155,7 +155,7 @@ namespace Bradaza.Moba.R76
                 rowBackgrounds[i].color=seat.side==0?new Color(.06f,.2f,.26f,.95f):new Color(.27f,.11f,.1f,.95f);
                 string dead=seat.actor!=null&&!seat.actor.IsAlive?" · Ölü":"";
                 string you=seat.bot==null?" (Sen)":"";
-                rowText[i].text=Short(seat.title,19)+" · Sv "+seat.actor.HeroLevel+you+" · "+LaneNames[seat.lane]+dead;
+                rowText[i].text=Short(seat.title,19)+" · Sv "+(seat.actor!=null?seat.actor.HeroLevel.ToString():"—")+you+" · "+LaneNames[seat.lane]+dead;
                 rowText[i].color=seat.side==0?Blue:Red;
                 SetValue(i,0,seat.kills.ToString());SetValue(i,1,seat.assists.ToString());SetValue(i,2,seat.deaths.ToString());SetValue(i,3,seat.minions.ToString());SetValue(i,4,Mathf.RoundToInt(seat.damage).ToString("N0"));SetValue(i,5,Mathf.RoundToInt(seat.healing).ToString("N0"));
                 int gold=practice.Economy!=null&&practice.Economy.Rules.Get(seat.side*4+seat.slot)!=null?practice.Economy.Rules.Get(seat.side*4+seat.slot).Gold:0;SetValue(i,6,gold.ToString());
