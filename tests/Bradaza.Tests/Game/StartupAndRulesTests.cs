@@ -87,6 +87,10 @@ namespace Bradaza.Tests.Game
                     Assert.Equal(declared, seen);
                     Assert.Equal(taken, before - target.CurrentHealth, 2);
                 }
+                target.SetEquipmentBonusesR36(100, 0, 1000, 0); target.ApplyWeakness(.5f, .5f);          // a weakness outlives the body being switched off and on
+                Assert.Equal(50f, target.AttackDamage, 2);
+                body.SetActive(false); body.SetActive(true); game.Frames(1f);
+                Assert.Equal(100f, target.AttackDamage, 2);
             }
             finally { UnityEngine.Object.Destroy(body); }
         }
