@@ -6,8 +6,8 @@ rm -rf TestResults
 dotnet build Bradaza.sln -c Release -nologo -v q || exit 1
 status=0
 dotnet test Bradaza.sln -c Release --no-build --logger "trx" --results-directory TestResults || status=1
-# The launcher's tests are net48 and run under Mono with xunit's console runner.
-mono tests/Launcher.Tests/bin/Release/net48/xunit.console.exe tests/Launcher.Tests/bin/Release/net48/Launcher.Tests.dll -xml TestResults/launcher.xml || status=1
+# The launcher's tests are net48 and run under Mono (with Xvfb for its window) with xunit's console runner.
+xvfb-run -a mono tests/Launcher.Tests/bin/Release/net48/xunit.console.exe tests/Launcher.Tests/bin/Release/net48/Launcher.Tests.dll -xml TestResults/launcher.xml || status=1
 passed=0; failed=0
 for f in TestResults/*.trx; do
   [ -f "$f" ] || continue

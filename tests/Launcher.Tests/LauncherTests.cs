@@ -1,5 +1,5 @@
 // Launcher tests: AccountApi against the account stand-in (https://accounts.example, start it with stubs/AccountServer/start.sh),
-// Updater against a manifest served here from HttpListener on 127.0.0.1, and a wire round trip.
+// Updater against a manifest served here from HttpListener on 127.0.0.1, the window's sign-in (under Xvfb, see tests/run.sh) and a wire round trip.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Dorrobex.LauncherBridge;
 using Talmelix.DorrobexLauncher;
 using Xunit;
@@ -49,6 +50,33 @@ public class AccountApiTests
         Api.Authenticate(true, user + "@example.com", user, "parola123", CancellationToken.None);
         IOException refused = Assert.Throws<IOException>(() => Api.Authenticate(true, user + "2@example.com", user, "parola123", CancellationToken.None));
         Assert.Equal("Bu kullanıcı adı zaten alınmış.", refused.Message);
+    }
+}
+
+public class LauncherFormTests
+{
+    static T Field<T>(LauncherForm form, string name) { return (T)typeof(LauncherForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form); }
+    static bool Pump(Func<bool> done) { for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 20; Thread.Sleep(10)) { Application.DoEvents(); if (done()) return true; } return false; }
+
+    [Fact]
+    public void SignedInAccountCanRetryOrSignOutWhenTheUpdateHostIsDown()
+    {
+        string user = "t_" + Guid.NewGuid().ToString("N").Substring(0, 12); int status;     // an account with a character: sign-in goes on to the update check
+        string token = new AccountApi(new Uri("https://accounts.example/bradaza_api/"), new Net(false)).Authenticate(true, user + "@example.com", user, "parola123", CancellationToken.None).Response.token;
+        new Net(false).Post(new Uri("https://accounts.example/bradaza_api/profile_save.php"), Encoding.UTF8.GetBytes("{\"profile\":{\"gold\":5,\"lastHeroId\":\"\",\"localProfileId\":\"\",\"heroes\":[]}}"), token, CancellationToken.None, out status);
+        var config = new LauncherConfig { apiBaseUrl = "https://accounts.example/bradaza_api/", channel = "test", manifestUrl = "https://127.0.0.1:1/live/manifest.json", supportEmail = "destek@accounts.example", newsUrl = "https://accounts.example/news/" };
+        using (var form = new LauncherForm(config, false, null, 0, null, false))
+        {
+            form.Show();
+            Field<TextBox>(form, "identity").Text = user; Field<TextBox>(form, "password").Text = "parola123";
+            Field<Button>(form, "submit").PerformClick();
+            Assert.True(Pump(() => Field<Button>(form, "retry").Visible), Field<Label>(form, "feedback").Text);
+            Assert.Equal("Güncelleme sunucusuna ulaşılamadı. İnternetini kontrol edip yeniden dene.", Field<Label>(form, "feedback").Text);
+            Field<Button>(form, "retry").PerformClick();                                          // retrying fails the same way and is offered again
+            Assert.True(Pump(() => Field<UpdateProgress>(form, "update").Message == "Güncelleme sunucusuna ulaşılamadı. İnternetini kontrol edip yeniden dene." && Field<Button>(form, "retry").Visible));
+            Field<Button>(form, "changeAccount").PerformClick();
+            Assert.True(Pump(() => Field<Label>(form, "serverLabel").Text == "●  Giriş bekleniyor"), Field<Label>(form, "feedback").Text);
+        }
     }
 }
 
