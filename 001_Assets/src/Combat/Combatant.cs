@@ -385,7 +385,7 @@ namespace Bradaza.Combat
             if ((playerCombatR60 == null && !MatchStatsActiveR7617) ||
                 !IsAlive || currentHealth >= MaxHealth ||
                 !BradazaHeroVitalRulesR60.TryHealthPerLevel(growthHeroId,
-                    out float passiveHealthPerSecond))
+                    out _))
                 return;
             if ((abilitiesR60 != null &&
                 (abilitiesR60.IsCasting || abilitiesR60.IsTargeting)) ||

@@ -152,8 +152,8 @@ namespace Bradaza.Heroes.R77
             if (!BradazaImpactR40.SmallGroundTarget(target)) return;
             Vector3 direction = target.transform.position - center; direction.y = 0f;
             if (direction.sqrMagnitude < .01f) direction = target.transform.forward;
-            Vector3 destination = target.transform.position + direction.normalized * 2f;
-            BradazaSourceKnockbackR316.Kick(target, destination, Mathf.Clamp(metres, .3f, 1.2f));
+            Vector3 kickOrigin = target.transform.position + direction.normalized * 2f;
+            BradazaSourceKnockbackR316.Kick(target, kickOrigin, Mathf.Clamp(metres, .3f, 1.2f));
         }
     }
 }

@@ -295,8 +295,7 @@ namespace Bradaza.Moba.R76
                 if (chatPanel == null && hud.gameObject.activeInHierarchy)
                     chatPanel = hud.transform.Find("MessageLog") as RectTransform;
                 Hide(hud.transform.Find("CharacterToggle_R18"));
-                RectTransform visible = hud.transform.Find("CharacterStrip_R18") as RectTransform;
-                Hide(visible);
+                Hide(hud.transform.Find("CharacterStrip_R18"));
                 var stance = hud.GetComponent<BradazaCombatStanceR20>();
                 if (stance != null) { stance.SetHudShortcutHiddenR7614(true); stances.Add(stance); }
             }
