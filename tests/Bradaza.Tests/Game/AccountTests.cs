@@ -1,4 +1,4 @@
-// Issue 5: the account runtime as the game creates it, against the account/game-server stand-in.
+// The account runtime as the game creates it, against the account/game-server stand-in.
 using System.Linq;
 using Bradaza.Account;
 using Bradaza.HeroRoom.R53;

@@ -1,4 +1,4 @@
-// Issue 8: the intro hands over to the main menu, whose rows follow the account's sign-in state; the scene flow's NeedsMainMenu.
+// The intro hands over to the main menu, whose rows follow the account's sign-in state; the scene flow's NeedsMainMenu.
 using System.Linq;
 using Bradaza.Account;
 using Bradaza.Core;

@@ -1,4 +1,4 @@
-// Issue 4: the stand-in player starts the built game; pointer input read once per frame; damage kinds through Combatant.ApplyDamage.
+// The stand-in player starts the built game; pointer input read once per frame; damage kinds through Combatant.ApplyDamage.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,6 +1,6 @@
-// Issue 11: the hero walks on a Terrain ground as the world scene holds it ("Main Camera" with IsometricCameraController, "Bradaza_Player" with
+// The hero walks on a Terrain ground as the world scene holds it ("Main Camera" with IsometricCameraController, "Bradaza_Player" with
 // CharacterController and PlayerMotor): W held by host input, then a right-click move order on the terrain.
-// Issue 12: the 4v4 scoreboard (Tab) on a map object as the editor's map prefab holds it (map, match, practice), started as the 4v4 travel starts it.
+// The 4v4 scoreboard (Tab) on a map object as the editor's map prefab holds it (map, match, practice), started as the 4v4 travel starts it.
 using System.Linq;
 using Bradaza.CameraSystem;
 using Bradaza.Combat;
