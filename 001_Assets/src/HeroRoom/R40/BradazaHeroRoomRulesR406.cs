@@ -100,6 +100,4 @@ namespace Bradaza.HeroRoom.R40
                 (slot == "feet" ? "Ayakkabı" : "Yetenek"));
         }
     }
-    public sealed class BradazaHeroRoomSourcesR76230:
-        UnityEngine.ScriptableObject{ public Bradaza.Player.HeroDefinition[] heroes=new Bradaza.Player.HeroDefinition[0]; }
 }

@@ -6,14 +6,6 @@ using UnityEngine;
 
 namespace Bradaza.Characters.R27
 {
-    /// <summary>Resource bank holding a character's animator controller, clips and skill profile.</summary>
-    public sealed class BradazaAnimationBankR387 : ScriptableObject
-    {
-        public RuntimeAnimatorController controller;
-        public AnimationClip[] clips;
-        public BradazaCharacterSkillProfileR29 profile;
-    }
-
     /// <summary>Coordinates character animation imports so combat/UI frames do not wait on each animation file.</summary>
     public sealed class BradazaAnimationQueueR387 : MonoBehaviour
     {
@@ -102,12 +94,6 @@ namespace Bradaza.Characters.R27
             }
         }
         private void OnDestroy() { if (instance == this) { instance = null; waiting.Clear(); } }
-    }
-
-    /// <summary>Holds a bone visibility weight between 0 and 1.</summary>
-    public sealed class BradazaBoneVisibilityR27 : MonoBehaviour
-    {
-        [Range(0f, 1f)] public float visibility = 1f;
     }
 
     /// <summary>Awards gold scaled by the bounty effect when a hit defeats an enemy.</summary>
